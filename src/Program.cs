@@ -81,7 +81,7 @@ internal static class Program
 
     private static OcrEngine ResolveEngine(string[] languages)
     {
-        var requested = languages.Length == 0
+        var requested = languages is null || languages.Length == 0
             ? ["zh-Hans", "en-US"]
             : languages;
         // Prefers the first tag starting with "zh". With no requested languages, the default list

@@ -91,6 +91,9 @@ public class HelperTests
         // lets this request succeed.
         var result = AskOne(Recognize("4", "scan.png", languages: "\"fr-FR\",\"zh\""));
         Assert.Equal(2, result.GetProperty("blocks").GetArrayLength());
+        // A request that leaves out the list gets the default one.
+        var defaulted = AskOne($$$"""{"id":"5","command":"recognize","params":{"filePath":"{{{Data("scan.png")}}}","maxPages":5,"targetDpi":150}}""");
+        Assert.Equal(2, defaulted.GetProperty("blocks").GetArrayLength());
     }
 
     [Fact]
