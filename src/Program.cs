@@ -156,8 +156,8 @@ internal static class Program
         // Coverage is the summed area of the line boxes, as a fraction of one page, averaged over
         // the pages and capped at 1. For example, two pages whose boxes cover 0.3 and 0.5 give
         // 0.4. Max(1, page) keeps a zero page count from dividing by zero.
-        var confidence = Math.Min(1, blocks.Sum(static b => b.Width * b.Height) / Math.Max(1, page));
-        return new(string.Join("\n\n", parts), [.. blocks], 0, page, confidence);
+        var coverage = Math.Min(1, blocks.Sum(static b => b.Width * b.Height) / Math.Max(1, page));
+        return new(string.Join("\n\n", parts), [.. blocks], 0, page, coverage);
     }
 
     private static void ValidateImageSize(double width, double height)
