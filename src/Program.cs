@@ -37,7 +37,7 @@ internal static class Program
                 object payload = request.Command switch
                 {
                     "capabilities" => QueryCapabilities(),
-                    "recognize" => await Run(request),
+                    "recognize" => await Recognize(request),
                     _ => throw new HelperException("OCR_COMMAND_UNSUPPORTED", "unsupported command"),
                 };
                 // Writes one line of JSON for each request, whether it succeeds or fails. Null
@@ -104,7 +104,7 @@ internal static class Program
         throw new HelperException("OCR_LANGUAGE_MISSING", "requested OCR language support is not installed");
     }
 
-    private static async Task<OcrPayload> Run(Request request)
+    private static async Task<OcrPayload> Recognize(Request request)
     {
         if (request.Command != "recognize")
         {
