@@ -8,8 +8,12 @@ public class HelperTests
 {
     private static string Data(string name) => Path.Combine(AppContext.BaseDirectory, "data", name);
 
-    private static string Recognize(string id, string file, int maxPages = 5, string languages = "\"en-US\"") =>
-        $$$"""{"id":"{{{id}}}","command":"recognize","params":{"filePath":"{{{Data(file)}}}","maxPages":{{{maxPages}}},"targetDpi":150,"languages":[{{{languages}}}]}}""";
+    // A null languages leaves the list out of the request.
+    private static string Recognize(string id, string file, int maxPages = 5, string? languages = "\"en-US\"")
+    {
+        var list = languages is null ? "" : $",\"languages\":[{languages}]";
+        return $$$"""{"id":"{{{id}}}","command":"recognize","params":{"maxPages":{{{maxPages}}},"targetDpi":150{{{list}}},"filePath":"{{{Data(file)}}}"}}""";
+    }
 
     // Starts the built helper as its parent program does, feeds it the lines, closes its input and
     // reads one answer a line until it exits.
@@ -92,7 +96,7 @@ public class HelperTests
         var result = AskOne(Recognize("4", "scan.png", languages: "\"fr-FR\",\"zh\""));
         Assert.Equal(2, result.GetProperty("blocks").GetArrayLength());
         // A request that leaves out the list gets the default one.
-        var defaulted = AskOne($$$"""{"id":"5","command":"recognize","params":{"filePath":"{{{Data("scan.png")}}}","maxPages":5,"targetDpi":150}}""");
+        var defaulted = AskOne(Recognize("5", "scan.png", languages: null));
         Assert.Equal(2, defaulted.GetProperty("blocks").GetArrayLength());
     }
 
